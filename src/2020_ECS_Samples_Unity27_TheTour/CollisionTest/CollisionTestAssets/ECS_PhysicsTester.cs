@@ -503,12 +503,12 @@ namespace SELRENEX.Unity.Game
                 }
                 else if (physXOverlapDist < 0.0f)
                 {
-                    physX1 = pos1 - dir * (.25f + physXOverlapDist * 0.5f);
+                    physX1 = (float3)pos1 - dir * (.25f + physXOverlapDist * 0.5f);
                     physXSeparation = 0.0f;
                 }
 
                 physXColliderDistanceSampler.End();
-                physX2 = physX1 + dir * physXSeparation;
+                physX2 = (float3)physX1 + dir * physXSeparation;
             }
 
             if (shape1 == ECS_TestShape.Point)
