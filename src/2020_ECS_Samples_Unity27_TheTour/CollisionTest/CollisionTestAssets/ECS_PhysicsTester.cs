@@ -405,6 +405,7 @@ namespace SELRENEX.Unity.Game
 
             background = GameObject.Find("BackDrop");
 
+            World.DefaultGameObjectInjectionWorld.GetOrCreateSystem<ECS_Physics_TestSystem>();
             ECS_Physics_TestSystem.RefreshColliderShapes(GetTestObject(testShape1, 0).GetComponent<UnityEngine.Collider>(), ECS_TestShape.VeryCheapHull,
                                            GetTestObject(testShape2, 0).GetComponent<UnityEngine.Collider>(), ECS_TestShape.CheapHull2);
         }
@@ -456,6 +457,7 @@ namespace SELRENEX.Unity.Game
 
             ECS_Physics_TestSystem.useClosestPointOnShape = useClosestPointOnShape;
             ECS_Physics_TestSystem.allowSkipConvexHullSimplify = allowSkipConvexHullSimplify;
+            ECS_Physics_TestSystem.instance.Update();
 
             ECS_TestShape shape1 = testShape1, shape2 = testShape2;
 
