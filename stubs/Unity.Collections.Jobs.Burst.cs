@@ -6,9 +6,7 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Temp,
         TempJob,
-        Persistent,
     }
 
     public class ReadOnlyAttribute : Attribute { }
