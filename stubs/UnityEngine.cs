@@ -96,9 +96,8 @@ namespace UnityEngine
     public class Material
     {
         public string name;
-        public Color color;
 
-        public void SetColor(string name, Color value) => color = value;
+        public void SetColor(string name, Color value) { }     // nothing is rendered here
     }
 
     public class GameObject
@@ -107,7 +106,6 @@ namespace UnityEngine
         readonly List<Component> components = new List<Component>();
 
         public string name;
-        public bool activeSelf = true;
 
         public Transform transform { get; }
 
@@ -120,7 +118,7 @@ namespace UnityEngine
 
         public static GameObject Find(string name) => byName.TryGetValue(name, out GameObject found) ? found : null;
 
-        public void SetActive(bool value) => activeSelf = value;
+        public void SetActive(bool value) { }     // nothing is rendered or skipped here
 
         public T AddComponent<T>() where T : Component, new()
         {
