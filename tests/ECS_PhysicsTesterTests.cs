@@ -28,6 +28,15 @@ namespace Tests
             Assert.StartsWith("Capsule - markers do not match", tester.shape1Text.text);
             Assert.True((tester.physXMarker1.position - new Vector3(1, 0, 0)).magnitude < 0.01f, tester.physXMarker1.position.ToString());
             Assert.Equal(0.577f, tester.ecsMarker1.position.x, 2);
+
+            //Shapes changed in the inspector during play: the ECS colliders are rebuilt from shape 1's and shape 2's own objects
+            tester.testShape2 = ECS_TestShape.Box;
+            tester.gameObject.SendMessage("Update");
+            tester.testShape1 = ECS_TestShape.Sphere;
+            tester.gameObject.SendMessage("Update");
+            Assert.Equal("Box", tester.shape2Text.text);
+            Assert.True((tester.ecsMarker1.position - new Vector3(1, 0, 0)).magnitude < 0.01f, tester.ecsMarker1.position.ToString());
+            Assert.Same(tester.defaultMaterial, GameObject.Find("BackDrop").GetComponent<Renderer>().material);
             World.DefaultGameObjectInjectionWorld.Dispose();
             Assert.Null(ECS_Physics_TestSystem.instance);
 

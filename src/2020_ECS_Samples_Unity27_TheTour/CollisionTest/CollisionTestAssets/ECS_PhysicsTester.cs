@@ -390,6 +390,7 @@ namespace SELRENEX.Unity.Game
         public Material ecsMarkerMaterial;
 
         GameObject background;
+        ECS_TestShape currentTestShape1, currentTestShape2;
 
         float time;
 
@@ -402,6 +403,8 @@ namespace SELRENEX.Unity.Game
 
             testShape1 = ECS_TestShape.Capsule;
             testShape2 = ECS_TestShape.CheapHull2;
+            currentTestShape1 = testShape1;
+            currentTestShape2 = testShape2;
 
             background = GameObject.Find("BackDrop");
 
@@ -432,22 +435,22 @@ namespace SELRENEX.Unity.Game
         void Update()
         {
             ECS_TestShape newTestShape1 = testShape1;
-            if (testShape1 != testShape1)
+            if (newTestShape1 != currentTestShape1)
             {
-                ECS_TestShape oldTestShape1 = testShape1;
-                testShape1 = newTestShape1;
+                ECS_TestShape oldTestShape1 = currentTestShape1;
+                currentTestShape1 = newTestShape1;
                 GetTestObject(oldTestShape1, 0).gameObject.SetActive(false);
                 GetTestObject(testShape1, 0).gameObject.SetActive(true);
 
                 ECS_Physics_TestSystem.RefreshColliderShapes(GetTestObject(testShape1, 0).GetComponent<UnityEngine.Collider>(), testShape1,
-                                               GetTestObject(testShape2, 0).GetComponent<UnityEngine.Collider>(), testShape2);
+                                               GetTestObject(testShape2, 1).GetComponent<UnityEngine.Collider>(), testShape2);
             }
 
             ECS_TestShape newTestShape2 = testShape2;
-            if (testShape2 != testShape2)
+            if (newTestShape2 != currentTestShape2)
             {
-                ECS_TestShape oldTestShape2 = testShape2;
-                testShape2 = newTestShape2;
+                ECS_TestShape oldTestShape2 = currentTestShape2;
+                currentTestShape2 = newTestShape2;
                 GetTestObject(oldTestShape2, 1).gameObject.SetActive(false);
                 GetTestObject(testShape2, 1).gameObject.SetActive(true);
 
