@@ -691,7 +691,7 @@ namespace SELRENEX.Unity.Game
                 Transform = math.mul(math.inverse(col2Transform), new RigidTransform(Col1WorldRot, Col1WorldPos)),
                 MaxDistance = MaxDistance
             };
-            global::Unity.Physics.DistanceHit distanceHit;
+            DistanceHit distanceHit;
             bool hasHit = Collider2.Value.CalculateDistance(queryContext, out distanceHit);
             if (!hasHit ||
                 distanceHit.Distance > MaxDistance)
@@ -733,7 +733,7 @@ namespace SELRENEX.Unity.Game
         public void Execute()
         {
             var colliderTransform = new RigidTransform(ColliderWorldRot, ColliderWorldPos);
-            var queryContext = new global::Unity.Physics.PointDistanceInput
+            var queryContext = new PointDistanceInput
             {
                 Position = math.transform(math.inverse(colliderTransform), Point),
                 MaxDistance = MaxDistance,
@@ -808,14 +808,14 @@ namespace SELRENEX.Unity.Game
 
     public struct ColliderDistanceResult
     {
-        public global::Unity.Physics.DistanceHit DistanceHit;
-        public global::Unity.Mathematics.float3 ClosestWorldPoint;
+        public DistanceHit DistanceHit;
+        public float3 ClosestWorldPoint;
     }
 
     public struct ColliderRaycastResult
     {
         public global::Unity.Physics.RaycastHit RayCastHit;
-        public global::Unity.Mathematics.float3 ClosestWorldPoint;
+        public float3 ClosestWorldPoint;
     }
 
 }
