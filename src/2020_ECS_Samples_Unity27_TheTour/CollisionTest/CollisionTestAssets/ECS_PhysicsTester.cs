@@ -317,8 +317,7 @@ namespace SELRENEX.Unity.Game
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float3 ClosestPointOnCollider(BlobAssetReference<Collider> collider, float3 colliderWorldPos, quaternion colliderWorldRot, float3 testPoint)
         {
-            ColliderDistanceResult result = CalculateDistanceBetweenColliderAndPoint(collider, colliderWorldPos, colliderWorldRot, testPoint, 100.0f);
-            return result.ClosestWorldPoint;
+            return CalculateDistanceBetweenColliderAndPoint(collider, colliderWorldPos, colliderWorldRot, testPoint, 100.0f).ClosestWorldPoint;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
