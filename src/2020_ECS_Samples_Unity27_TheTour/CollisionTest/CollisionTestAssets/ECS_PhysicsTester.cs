@@ -267,7 +267,7 @@ namespace SELRENEX.Unity.Game
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ColliderDistanceResult CalculateDistanceBetweenColliderAndPoint(BlobAssetReference<Collider> col, float3 colWorldPos, quaternion colWorldRot, float3 point, float maxDistance)
         {
-            var col1DistanceResult = new NativeArray<ColliderDistanceResult>(1, Allocator.TempJob);
+            var colDistanceResult = new NativeArray<ColliderDistanceResult>(1, Allocator.TempJob);
             try
             {
                 colliderDistanceSampler.Begin();
@@ -279,7 +279,7 @@ namespace SELRENEX.Unity.Game
                     ColliderWorldRot = colWorldRot,
                     Point = point,
                     MaxDistance = maxDistance,
-                    Result = col1DistanceResult
+                    Result = colDistanceResult
                 };
 
                 job.Run();
@@ -287,11 +287,11 @@ namespace SELRENEX.Unity.Game
                 colliderDistanceSampler.End();
                 lastDistTimeInMS = distanceTimer.Elapsed.TotalMilliseconds;
 
-                return col1DistanceResult[0];
+                return colDistanceResult[0];
             }
             finally
             {
-                col1DistanceResult.Dispose();
+                colDistanceResult.Dispose();
             }
         }
 
